@@ -159,7 +159,7 @@ namespace Simple.OCRLlm
                 Prompt = BuildPrompt(targetLanguage),
                 ExtractedText = JsonSerializer.Serialize(payload),
                 Images = results,
-                Mode = results == null ? DocumentAnalysisMode.TextOnly : DocumentAnalysisMode.ImagesOnly,
+                Mode = results == null ? DocumentAnalysisMode.OcrOnly : DocumentAnalysisMode.VisionOnly,
                 RequireJson = true
             };
 

@@ -6,7 +6,7 @@ namespace Simple.OCRLlm
     internal static class TokenUsageReader
     {
         /// <summary>Reads prompt + completion tokens from the named usage object on <paramref name="root"/>; (0, 0) when the property is missing.</summary>
-        public static (int Prompt, int Completion) TryGet(JsonElement root, string usagePropertyName, string promptPropertyName, string completionPropertyName)
+        public static (int PromptTokens, int CompletionTokens) TryGet(JsonElement root, string usagePropertyName, string promptPropertyName, string completionPropertyName)
         {
             if (!root.TryGetProperty(usagePropertyName, out JsonElement usage))
             {

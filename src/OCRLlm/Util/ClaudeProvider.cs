@@ -94,48 +94,7 @@ public class ClaudeProvider : ILlmProvider, IStreamingLlmProvider
         LlmRequest request,
         CancellationToken token)
     {
-        var content = new List<object>
-        {
-            new
-            {
-                type = "text",
-                text = _promptBuilder.Build(request)
-            }
-        };
-
-        foreach (var chunk in _pageChunker.Chunk(
-                     request.Images ?? new List<PageImage>()).Take(1))
-        {
-            foreach (var page in chunk)
-            {
-                content.Add(new
-                {
-                    type = "image",
-                    source = new
-                    {
-                        type = "base64",
-                        media_type = page.MimeType,
-                        data = Convert.ToBase64String(page.ImageBytes)
-                    }
-                });
-            }
-        }
-
         var maxTokens = MaxOutputTokens(_modelName);
-
-        var requestBody = new
-        {
-            model = _modelName,
-            max_tokens = maxTokens,
-            messages = new object[]
-            {
-                new
-                {
-                    role = "user",
-                    content
-                }
-            }
-        };
 
         using var httpRequest = new HttpRequestMessage(
             HttpMethod.Post,
@@ -145,7 +104,7 @@ public class ClaudeProvider : ILlmProvider, IStreamingLlmProvider
         httpRequest.Headers.Add("anthropic-version", "2023-06-01");
 
         httpRequest.Content = new StringContent(
-            JsonSerializer.Serialize(requestBody),
+            BuildRequestBody(request, false),
             Encoding.UTF8,
             "application/json");
 
@@ -198,6 +157,58 @@ public class ClaudeProvider : ILlmProvider, IStreamingLlmProvider
         return (text, input, output);
     }
 
+    /// <summary>
+    /// The Messages API body: the prompt, the first chunk of page images, and whether to stream.
+    /// </summary>
+    private string BuildRequestBody(LlmRequest request, bool stream)
+    {
+        var content = new List<object>
+        {
+            new
+            {
+                type = "text",
+                text = _promptBuilder.Build(request)
+            }
+        };
+
+        foreach (var chunk in _pageChunker.Chunk(
+                     request.Images ?? new List<PageImage>()).Take(1))
+        {
+            foreach (var page in chunk)
+            {
+                content.Add(new
+                {
+                    type = "image",
+                    source = new
+                    {
+                        type = "base64",
+                        media_type = page.MimeType,
+                        data = Convert.ToBase64String(page.ImageBytes)
+                    }
+                });
+            }
+        }
+
+        var maxTokens = MaxOutputTokens(_modelName);
+
+        var requestBody = new
+        {
+            model = _modelName,
+            max_tokens = maxTokens,
+            stream,
+            messages = new object[]
+            {
+                new
+                {
+                    role = "user",
+                    content
+                }
+            }
+        };
+
+        return JsonSerializer.Serialize(requestBody);
+    }
+
     /// <remarks>
     /// Older models cap output at 4096 tokens, which is why the budget is chosen per model.
     /// </remarks>
@@ -221,6 +232,7 @@ public class ClaudeProvider : ILlmProvider, IStreamingLlmProvider
             HttpMethod.Post,
             "https://api.anthropic.com/v1/messages")
         {
+            Content = new StringContent(BuildRequestBody(request, true), Encoding.UTF8, "application/json"),
             Headers =
             {
                 { "x-api-key", _apiKey },

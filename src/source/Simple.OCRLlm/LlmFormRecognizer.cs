@@ -68,7 +68,8 @@ namespace Simple.OCRLlm
 
                 Mode = mode,
                 Images = document.Pages,
-                OcrDocument = ocrPages
+                OcrDocument = ocrPages,
+                ExtractedText = ocrPages == null ? null : string.Join(Environment.NewLine, ocrPages.Pages.Select(x => x.Text))
             };
 
             var response = await _llmProvider.AnalyzeAsync(request, cancellationToken);
