@@ -77,10 +77,10 @@ public sealed class LlmStandIn : IDisposable
                     body = Complete(reader.ReadToEnd());
             }
         }
-        catch (Exception ex) when (ex is JsonException || ex is InvalidOperationException || ex is KeyNotFoundException || ex is FormatException)
+        catch (Exception ex)
         {
             status = 400;
-            body = Error("The request is not a chat completion: " + ex.Message, "invalid_request_error");
+            body = Error("The request could not be answered: " + ex.Message, "invalid_request_error");
         }
 
         var bytes = Encoding.UTF8.GetBytes(body);

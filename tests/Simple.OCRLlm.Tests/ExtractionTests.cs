@@ -94,7 +94,7 @@ public class ExtractionTests : IClassFixture<StandInFixture>
 
         Assert.Contains(expected, outcome.PageText);
         if (expected.StartsWith("Invoice Number: "))
-            Assert.Equal(expected.Substring(16), outcome.Fields["Invoice Number"]);
+            Assert.Equal(expected.Substring("Invoice Number: ".Length), outcome.Fields["Invoice Number"]);
     }
 
     [Fact]
