@@ -75,9 +75,9 @@ public static class CloudOcrQueries
             if (!IsQueryTemplate(field.Template))
                 continue;
 
-            var parts = field.Template.Split('|');
+            var parts = field.Template.Substring(Marker.Length).Split('|');
 
-            for (int i = 1; i < parts.Length; i++)
+            for (int i = 0; i < parts.Length; i++)
             {
                 var question = parts[i].Trim();
 

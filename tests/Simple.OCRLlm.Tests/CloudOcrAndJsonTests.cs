@@ -14,7 +14,7 @@ public class CloudOcrAndJsonTests
         job.ConfigFile.Job.Index.FieldList.AddRange(new[]
         {
             new IndexField { Name = " Total ", Template = "%QUERY%|What is the total?| |Who signed?|" + new string('x', 201), Type = "OCR" },
-            new IndexField { Name = "Date", Template = "%query%|When was it issued?", Type = "OCR" },
+            new IndexField { Name = "Date", Template = "%query%When was it issued?", Type = "OCR" },
             new IndexField { Name = "Region", Template = "10,20,300,40|Not a question", Type = "OCR" }
         });
         var log = new List<string>();
