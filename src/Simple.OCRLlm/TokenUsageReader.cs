@@ -8,7 +8,7 @@ namespace Simple.OCRLlm
         /// <summary>Reads prompt + completion tokens from the named usage object on <paramref name="root"/>; (0, 0) when the property is missing.</summary>
         public static (int PromptTokens, int CompletionTokens) TryGet(JsonElement root, string usagePropertyName, string promptPropertyName, string completionPropertyName)
         {
-            if (!root.TryGetProperty(usagePropertyName, out JsonElement usage))
+            if (!root.TryGetProperty(usagePropertyName, out JsonElement usage) || usage.ValueKind != JsonValueKind.Object)
             {
                 return (0, 0);
             }
@@ -18,7 +18,7 @@ namespace Simple.OCRLlm
 
         private static int GetIntOrZero(JsonElement usage, string propertyName)
         {
-            return usage.TryGetProperty(propertyName, out JsonElement value) && value.TryGetInt32(out int n) ? n : 0;
+            return usage.TryGetProperty(propertyName, out JsonElement value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out int n) ? n : 0;
         }
     }
 }

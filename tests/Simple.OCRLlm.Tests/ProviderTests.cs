@@ -83,6 +83,20 @@ public class ProviderTests
         Assert.Contains("Total: 55.50", handler.Sent[0]);
     }
 
+    [Theory]
+    [InlineData("null")]
+    [InlineData("{\"prompt_tokens\":null,\"completion_tokens\":\"7\"}")]
+    public void AUsageThatIsNullOrNotANumberCountsNoTokens(string usage)
+    {
+        var body = "{\"choices\":[{\"message\":{\"content\":" + JsonSerializer.Serialize(Answer) + "}}],\"usage\":" + usage + "}";
+        var provider = Provider("OpenAI", new HttpClient(new ServiceHandler((HttpStatusCode.OK, body))));
+
+        var response = provider.AnalyzeAsync(Request, CancellationToken.None).Result;
+
+        Assert.Equal(Answer, response.JsonContent);
+        Assert.Equal((0, 0), (response.PromptTokens, response.CompletionTokens));
+    }
+
     [Fact]
     public void ClaudeByModelStringSendsThatModel()
     {
