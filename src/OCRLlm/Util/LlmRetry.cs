@@ -51,6 +51,7 @@ internal static class LlmRetry
                     return JsonCleaner.Clean(result);
 
                 invalid = result;
+                last = null;
 
                 Diag.Warn(
                     "LLM response was not valid JSON (attempt " +
