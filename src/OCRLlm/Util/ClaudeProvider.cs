@@ -260,7 +260,7 @@ public class ClaudeProvider : ILlmProvider, IStreamingLlmProvider
     {
         var builder = new StringBuilder();
 
-        var httpRequest = BuildStreamingRequest(request);
+        using var httpRequest = BuildStreamingRequest(request);
 
         using var response = await _httpClient.SendAsync(
             httpRequest,
@@ -302,6 +302,8 @@ public class ClaudeProvider : ILlmProvider, IStreamingLlmProvider
                     IsComplete = false
                 });
         }
+
+        cancellationToken.ThrowIfCancellationRequested();
 
         progress?.Report(
             new StreamingChunkEventArgs
