@@ -14,9 +14,17 @@ internal sealed class TemporaryPdfFile : IDisposable
     {
         FileName = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString() + ".pdf");
 
-        using (var file = File.Create(FileName))
+        try
         {
-            stream.CopyTo(file);
+            using (var file = File.Create(FileName))
+            {
+                stream.CopyTo(file);
+            }
+        }
+        catch
+        {
+            File.Delete(FileName);
+            throw;
         }
     }
 
