@@ -23,6 +23,12 @@ namespace Simple.OCRLlm
 
 		private static readonly Dictionary<string, string> _promptCache = new Dictionary<string, string>();
 
+		//One client serves every document: a new client per call would leave its sockets open across a batch.
+		private static readonly System.Net.Http.HttpClient _httpClient = new System.Net.Http.HttpClient
+		{
+			Timeout = System.TimeSpan.FromMinutes(10)
+		};
+
 		private const string FieldsSchemaInstruction =
 			"Return ONLY valid JSON in this exact shape, with no markdown or code fences: " +
 			"{\"fields\": [{\"fieldName\": \"<name>\", \"value\": \"<value>\"}]}";
@@ -336,10 +342,7 @@ namespace Simple.OCRLlm
 				//An environment that does not support this setting keeps its own protocols rather than failing the whole job
 			}
 
-			var httpClient = new System.Net.Http.HttpClient
-			{
-				Timeout = System.TimeSpan.FromMinutes(10)
-			};
+			var httpClient = _httpClient;
 
 			var promptBuilder = new ClaudePromptBuilder();
 			var pageChunker = new DefaultPageChunker(5);
