@@ -1,6 +1,13 @@
 using System;
 namespace Simple.OCRLlm;
 
+public enum ClaudeModel
+{
+    ClaudeSonnet5,
+    ClaudeOpus5,
+    ClaudeHaiku45
+}
+
 public static class ClaudeModelExtensions
 {
     public static string GetModelName(this ClaudeModel model)

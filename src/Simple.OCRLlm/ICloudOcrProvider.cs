@@ -5,13 +5,6 @@ using Simple.Settings;
 
 namespace Simple.OCRLlm
 {
-    public enum ClaudeModel
-    {
-        ClaudeSonnet5,
-        ClaudeOpus5,
-        ClaudeHaiku45
-    }
-
     public interface ICloudOcrProvider
     {
         string Name { get; }
