@@ -120,10 +120,7 @@ public static class CloudOcrQueries
 
         for (int i = 0; i < queries.Count; i += perRequest)
         {
-            batches.Add(
-                System.Linq.Enumerable
-                    .Take(System.Linq.Enumerable.Skip(queries, i), perRequest)
-                    .ToList());
+            batches.Add(queries.Skip(i).Take(perRequest).ToList());
         }
 
         return batches;

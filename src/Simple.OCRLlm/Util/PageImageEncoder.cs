@@ -12,7 +12,7 @@ namespace Simple.OCRLlm;
 /// </summary>
 internal static class PageImageEncoder
 {
-    internal const int MaxImageBytes = 7340032;
+    internal const int MaxImageBytes = 7 * 1024 * 1024;
 
     private static readonly int[] JpegQualities = { 85, 70, 55, 40 };
 
