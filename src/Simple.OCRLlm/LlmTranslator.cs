@@ -82,8 +82,8 @@ namespace Simple.OCRLlm
             for (int line = 0; line < sources.Count; line++)
             {
                 string source = sources[line].Text ?? string.Empty;
-                string joined = Reassemble(lineOf[line], segments, translations, log, out int fell);
-                restored += fell;
+                string joined = Reassemble(lineOf[line], segments, translations, log, out int lineRestored);
+                restored += lineRestored;
                 if (joined == null) { joined = source; outcome.Preserved++; }
                 else outcome.Translated++;
 
@@ -149,17 +149,17 @@ namespace Simple.OCRLlm
         /// <summary>
         /// Sends one batch of segments and keeps the translations returned for the ids that were asked for.
         /// </summary>
-        private static async Task<(Dictionary<int, string> Translations, int Prompt, int Completion)> TranslateBatchAsync(ILlmProvider provider, List<int> batch, IList<Segment> sources, string targetLanguage, IList<PageImage> pages, Action<string> log)
+        private static async Task<(Dictionary<int, string> Translations, int Prompt, int Completion)> TranslateBatchAsync(ILlmProvider provider, List<int> batch, IList<Segment> segments, string targetLanguage, IList<PageImage> pages, Action<string> log)
         {
             var lines = new Dictionary<int, string>();
-            var payload = new TranslationResponse { Lines = batch.Select(i => new TranslatedLine { Id = i, Text = sources[i].Text ?? string.Empty }).ToList() };
-            var results = PagesFor(batch, sources, pages);
+            var payload = new TranslationResponse { Lines = batch.Select(i => new TranslatedLine { Id = i, Text = segments[i].Text ?? string.Empty }).ToList() };
+            var batchPages = PagesFor(batch, segments, pages);
             var request = new LlmRequest
             {
                 Prompt = BuildPrompt(targetLanguage),
                 ExtractedText = JsonSerializer.Serialize(payload),
-                Images = results,
-                Mode = results == null ? DocumentAnalysisMode.OcrOnly : DocumentAnalysisMode.VisionOnly,
+                Images = batchPages,
+                Mode = batchPages == null ? DocumentAnalysisMode.OcrOnly : DocumentAnalysisMode.VisionOnly,
                 RequireJson = true
             };
 
@@ -275,10 +275,10 @@ namespace Simple.OCRLlm
             return text.Length > 160 ? text.Substring(0, 160) + "..." : text;
         }
 
-        private static IList<PageImage> PagesFor(List<int> batch, IList<Segment> sources, IList<PageImage> pages)
+        private static IList<PageImage> PagesFor(List<int> batch, IList<Segment> segments, IList<PageImage> pages)
         {
             if (pages == null || pages.Count == 0) return null;
-            var wanted = new HashSet<int>(batch.Select(i => sources[i].Page));
+            var wanted = new HashSet<int>(batch.Select(i => segments[i].Page));
             var subset = pages.Where(p => wanted.Contains(p.PageNumber)).ToList();
             return subset.Count > 0 ? subset : null;
         }

@@ -134,8 +134,8 @@ namespace Simple.OCRLlm
                 throw new InvalidOperationException("Perplexity Agent API response contained no output_text content.");
             }
 
-            var (pt, ct2) = TokenUsageReader.TryGet(doc.RootElement, "usage", "input_tokens", "output_tokens");
-            return (outputText, pt, ct2);
+            var (inputTokens, outputTokens) = TokenUsageReader.TryGet(doc.RootElement, "usage", "input_tokens", "output_tokens");
+            return (outputText, inputTokens, outputTokens);
         }
 
     }
