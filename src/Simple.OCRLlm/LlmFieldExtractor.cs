@@ -342,8 +342,6 @@ namespace Simple.OCRLlm
 				//An environment that does not support this setting keeps its own protocols rather than failing the whole job
 			}
 
-			var httpClient = _httpClient;
-
 			var promptBuilder = new ClaudePromptBuilder();
 			var pageChunker = new DefaultPageChunker(5);
 
@@ -355,17 +353,17 @@ namespace Simple.OCRLlm
 
 			var providers = new ILlmProvider[]
 			{
-				new ClaudeProvider(httpClient, apiKey, model, promptBuilder, pageChunker),
-				new OpenAiProvider(httpClient, apiKey, promptBuilder, pageChunker, model,
+				new ClaudeProvider(_httpClient, apiKey, model, promptBuilder, pageChunker),
+				new OpenAiProvider(_httpClient, apiKey, promptBuilder, pageChunker, model,
 					"https://api.openai.com/v1/chat/completions", "OpenAI",
 					maxTokensParam, false, false),
-				new GeminiProvider(httpClient, apiKey, promptBuilder, pageChunker, model),
-				new OpenAiProvider(httpClient, apiKey, promptBuilder, pageChunker, model,
+				new GeminiProvider(_httpClient, apiKey, promptBuilder, pageChunker, model),
+				new OpenAiProvider(_httpClient, apiKey, promptBuilder, pageChunker, model,
 					endpoint, "Custom", maxTokensParam, false, false),
-				new PerplexityAgentProvider(httpClient, apiKey, promptBuilder, pageChunker, model),
-				new OpenAiProvider(httpClient, apiKey, promptBuilder, pageChunker, model,
+				new PerplexityAgentProvider(_httpClient, apiKey, promptBuilder, pageChunker, model),
+				new OpenAiProvider(_httpClient, apiKey, promptBuilder, pageChunker, model,
 					endpoint, "Azure", maxTokensParam, false, true),
-				new OpenAiProvider(httpClient, apiKey, promptBuilder, pageChunker, model,
+				new OpenAiProvider(_httpClient, apiKey, promptBuilder, pageChunker, model,
 					endpoint, "DeepSeek", maxTokensParam, false, false)
 			};
 
